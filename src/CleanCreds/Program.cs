@@ -68,8 +68,10 @@ namespace CleanCreds
                 Console.WriteLine("user name = {0}", c.UserName);
                 if (c.CredentialBlob != IntPtr.Zero) 
                 {
+                    // The blob has no terminator, so exactly CredentialBlobSize / 2 characters
+                    // are read.
                     string cred1 = System.Runtime.InteropServices.Marshal.PtrToStringUni(
-                                        c.CredentialBlob);
+                                        c.CredentialBlob, (int)c.CredentialBlobSize / 2);
                     Console.WriteLine("password = {0}", cred1);
                 }
             }
