@@ -14,6 +14,7 @@ typedef uint16_t WCHAR;
 typedef int BOOL;
 
 #define CRED_TYPE_GENERIC 1
+#define CRED_PRESERVE_CREDENTIAL_BLOB 0x1
 
 #define CREDUI_FLAGS_SHOW_SAVE_CHECK_BOX 0x40
 #define CREDUI_FLAGS_ALWAYS_SHOW_UI 0x80
@@ -172,8 +173,11 @@ static long find(const Record *all, size_t count, uint32_t type, const WCHAR *ta
     return -1;
 }
 
+/* CRED_PRESERVE_CREDENTIAL_BLOB takes no blob: one passed with it is refused. */
 BOOL CredWriteW(const CREDENTIALW *cred, uint32_t flags)
 {
+    if ((flags & CRED_PRESERVE_CREDENTIAL_BLOB) && cred->CredentialBlobSize)
+        return 0;
     size_t count;
     Record *all = load(&count);
     Record r = { cred->Type, wdup(cred->TargetName), wdup(cred->UserName), cred->CredentialBlobSize,
@@ -198,7 +202,7 @@ BOOL CredWriteW(const CREDENTIALW *cred, uint32_t flags)
     return 1;
 }
 
-/* The record comes back as one block: the struct, then its strings, then the blob. */
+/* The record comes back as one block: the struct, then the blob, then its strings. */
 BOOL CredReadW(const WCHAR *target, uint32_t type, uint32_t flags, CREDENTIALW **cred)
 {
     size_t count;
@@ -208,11 +212,11 @@ BOOL CredReadW(const WCHAR *target, uint32_t type, uint32_t flags, CREDENTIALW *
     if (i >= 0)
     {
         size_t t = wlen(all[i].target) + 1, u = wlen(all[i].user) + 1;
-        CREDENTIALW *c = calloc(1, sizeof(CREDENTIALW) + (t + u) * sizeof(WCHAR) + all[i].size);
+        CREDENTIALW *c = calloc(1, sizeof(CREDENTIALW) + (t + u) * sizeof(WCHAR) + all[i].size + 1);
         c->Type = type;
-        c->TargetName = (WCHAR *)(c + 1);
+        c->CredentialBlob = (uint8_t *)(c + 1);
+        c->TargetName = (WCHAR *)(c->CredentialBlob + (all[i].size + 1) / 2 * 2);
         c->UserName = c->TargetName + t;
-        c->CredentialBlob = (uint8_t *)(c->UserName + u);
         c->CredentialBlobSize = all[i].size;
         memcpy(c->TargetName, all[i].target, t * sizeof(WCHAR));
         memcpy(c->UserName, all[i].user, u * sizeof(WCHAR));

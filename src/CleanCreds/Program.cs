@@ -161,7 +161,7 @@ namespace CleanCreds
             cred.Attributes = IntPtr.Zero;
             cred.TargetAlias = server;
             cred.UserName = userName; // For Windows credentials = domain\user
-            bool b = CredUIHelper.CredWrite(ref cred, 0x1); // 0x1 = CRED_PRESERVE_CREDENTIAL_BLOB is  set
+            bool b = CredUIHelper.CredWrite(ref cred, 0); // 0: the blob passed is the one to store
             return b;
         }
 

@@ -47,13 +47,20 @@ namespace CleanCreds.Tests
         /// </summary>
         private static string RunMain(params string[] args)
         {
+            return Run(typeof(Program).Assembly.EntryPoint, new object[] { args });
+        }
+
+        /// <summary>
+        /// Runs a static method of the program and returns what it printed.
+        /// </summary>
+        private static string Run(MethodInfo method, params object[] args)
+        {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                typeof(Program).Assembly.EntryPoint.Invoke(null, BindingFlags.DoNotWrapExceptions, null,
-                        new object[] { args }, null);
+                method.Invoke(null, BindingFlags.DoNotWrapExceptions, null, args, null);
             }
             finally
             {
@@ -132,6 +139,24 @@ namespace CleanCreds.Tests
 
             IntPtr cred;
             Assert.False(CredUIHelper.CredRead(m_uri.ToString(), CRED_TYPE.GENERIC, 0, out cred));
+        }
+
+        [Fact]
+        public void StoredPasswordIsReadBackWhole()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+            string host = m_uri.Host;
+            try
+            {
+                string output = Run(typeof(Program).GetMethod("StoreInKeyRing", Private), "CORP\\alice",
+                        "secret", host) + Run(typeof(Program).GetMethod("DumpFromKeyRing", Private), host);
+                Assert.Equal("Reading for " + host + " ... True\nuser name = CORP\\alice\npassword = secret\n",
+                        output);
+            }
+            finally
+            {
+                CredUIHelper.CredDelete(host, CRED_TYPE.CRED_TYPE_DOMAIN_PASSWORD, 0);
+            }
         }
 
         [Fact]
