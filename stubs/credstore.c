@@ -4,6 +4,7 @@
  * dialog is a console prompt on standard input and output. The build compiles this file into
  * both credui.dll.so and advapi32.dll.so.
  */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -239,6 +240,8 @@ BOOL CredDeleteW(const WCHAR *target, uint32_t type, uint32_t flags)
         all[count - 1] = gone;
         save(all, count - 1);
     }
+    else
+        errno = ERROR_NOT_FOUND;
     release(all, count);
     return i >= 0;
 }

@@ -148,7 +148,7 @@ namespace Microsoft.TeamFoundation.Client
         /// <summary>
         /// Delete a cred from the store
         /// </summary>
-        [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode)]
+        [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool CredDelete(string TargetName, [MarshalAs(UnmanagedType.U4)] CRED_TYPE Type, [MarshalAs(UnmanagedType.U4)] uint Flags);
 
         /// <summary>
