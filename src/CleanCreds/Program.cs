@@ -97,8 +97,8 @@ namespace CleanCreds
         private static void CreateInKeyRing(string server)
         {
             CREDUI_INFO cred = new CREDUI_INFO();
-            StringBuilder userName = new StringBuilder("", 256);
-            StringBuilder passwd = new StringBuilder("", 256);
+            StringBuilder userName = new StringBuilder("", CredUIHelper.MAX_USERNAME_LENGTH);
+            StringBuilder passwd = new StringBuilder("", CredUIHelper.MAX_PASSWORD_LENGTH);
             StringBuilder domain = new StringBuilder("", CredUIHelper.MAX_DOMAIN_LENGTH);
             // Receives the state of the save check box after the prompt.
             int save = 0;
