@@ -25,7 +25,6 @@ namespace CleanCreds
             bool success = CredUIHelper.CredDelete(uri.ToString(), CRED_TYPE.GENERIC, 0);
             if (!success)
             {
-                int lastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 Console.WriteLine("Failed to delete credentials for server: {0}", uri.ToString());
             }
             else
@@ -99,7 +98,6 @@ namespace CleanCreds
             CREDUI_INFO cred = new CREDUI_INFO();
             StringBuilder userName = new StringBuilder("", CredUIHelper.MAX_USERNAME_LENGTH);
             StringBuilder passwd = new StringBuilder("", CredUIHelper.MAX_PASSWORD_LENGTH);
-            StringBuilder domain = new StringBuilder("", CredUIHelper.MAX_DOMAIN_LENGTH);
             // Receives the state of the save check box after the prompt.
             int save = 0;
 
@@ -135,7 +133,7 @@ namespace CleanCreds
 
             // Store in Key Ring
             Console.Write("Storing for server : {0} ... ", server);
-            bool success = StoreInKeyRing(userName.ToString(), passwd.ToString(), server.ToString());
+            bool success = StoreInKeyRing(userName.ToString(), passwd.ToString(), server);
             Console.WriteLine(success);
         }
 
@@ -161,8 +159,7 @@ namespace CleanCreds
             cred.Attributes = IntPtr.Zero;
             cred.TargetAlias = server;
             cred.UserName = userName; // For Windows credentials = domain\user
-            bool b = CredUIHelper.CredWrite(ref cred, 0); // 0: the blob passed is the one to store
-            return b;
+            return CredUIHelper.CredWrite(ref cred, 0); // 0: the blob passed is the one to store
         }
 
         private static void DeleteCreds(Uri uri)
@@ -180,7 +177,7 @@ namespace CleanCreds
         private static void CreateCreds(Uri uri)
         {
             Win32CredentialsProvider cp = new Win32CredentialsProvider();
-            System.Net.ICredentials cred = cp.GetCredentials(uri, System.Net.CredentialCache.DefaultNetworkCredentials);
+            cp.GetCredentials(uri, System.Net.CredentialCache.DefaultNetworkCredentials);
             // Because the prompt used EXPECT_CONFIRMATION, credui holds the entered credential as
             // pending. Confirming with true commits it to the store under uri.ToString().
             CredUIHelper.CredUIConfirmCredentials(uri.ToString(), true);
