@@ -69,9 +69,9 @@ namespace CleanCreds
                 {
                     // The blob has no terminator, so exactly CredentialBlobSize / 2 characters
                     // are read.
-                    string cred1 = System.Runtime.InteropServices.Marshal.PtrToStringUni(
+                    string password = System.Runtime.InteropServices.Marshal.PtrToStringUni(
                                         c.CredentialBlob, (int)c.CredentialBlobSize / 2);
-                    Console.WriteLine("password = {0}", cred1);
+                    Console.WriteLine("password = {0}", password);
                 }
             }
         }
@@ -95,23 +95,23 @@ namespace CleanCreds
 
         private static void CreateInKeyRing(string server)
         {
-            CREDUI_INFO cred = new CREDUI_INFO();
+            CREDUI_INFO uiInfo = new CREDUI_INFO();
             StringBuilder userName = new StringBuilder("", CredUIHelper.MAX_USERNAME_LENGTH);
             StringBuilder passwd = new StringBuilder("", CredUIHelper.MAX_PASSWORD_LENGTH);
             // Receives the state of the save check box after the prompt.
             int save = 0;
 
-            cred.cbSize = Marshal.SizeOf(cred);
-            cred.hwndParent = IntPtr.Zero;
-            cred.pszCaptionText = "Caption";
-            cred.pszMessageText = "Enter Credentials for TFS : ";
+            uiInfo.cbSize = Marshal.SizeOf(uiInfo);
+            uiInfo.hwndParent = IntPtr.Zero;
+            uiInfo.pszCaptionText = "Caption";
+            uiInfo.pszMessageText = "Enter Credentials for TFS : ";
 
 #pragma warning disable 618            
             // Forces the dialog even when a matching credential is already cached.
             CREDUI_FLAGS insecureFlags = CREDUI_FLAGS.ALWAYS_SHOW_UI;
 #pragma warning restore 618
 
-            CredUIReturnCodes ret = CredUIHelper.CredUIPromptForCredentials(ref cred, server, IntPtr.Zero, // Reserved1
+            CredUIReturnCodes ret = CredUIHelper.CredUIPromptForCredentials(ref uiInfo, server, IntPtr.Zero, // Reserved1
                         0, // Reason - valid only for f CredUICmdLinePromptForCredentials functions
                         userName, CredUIHelper.MAX_USERNAME_LENGTH, // Max Username size
                         passwd, CredUIHelper.MAX_PASSWORD_LENGTH, // Max Password size

@@ -131,7 +131,7 @@ namespace Microsoft.TeamFoundation.Client
         private const int UNICODE_BYTE = 2;
 
         [DllImport("credui.dll", EntryPoint = "CredUIPromptForCredentialsW", CharSet = CharSet.Unicode)]
-        public static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO credirUR, string targetName, IntPtr reserved1, int iError, StringBuilder userName, int maxUserName,
+        public static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO uiInfo, string targetName, IntPtr reserved1, int iError, StringBuilder userName, int maxUserName,
             StringBuilder password, int maxPassword, ref int iSave, CREDUI_FLAGS flags);
 
         [DllImport("credui.dll", EntryPoint = "CredUICmdLinePromptForCredentialsW", CharSet = CharSet.Unicode)]
